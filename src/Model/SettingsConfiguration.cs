@@ -1,0 +1,8 @@
+namespace Launcher.Model
+{
+
+    public class SettingsConfiguration
+    {
+        public string TDGamePath { get; set; }
+    }
+}
