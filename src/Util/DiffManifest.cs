@@ -23,7 +23,7 @@ namespace Launcher.Util
                 {
                     if (found.HashMD5 != file.HashMD5 || found.Size != file.Size)
                     {
-                        TempFileUpdated.Add(found);
+                        TempFileUpdated.Add(file);
                     }
                 }
                 else
