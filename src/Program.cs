@@ -28,7 +28,7 @@ namespace Launcher
             var settingsConfiguration = GetOrCreateSettingsConfiguration();
             if (string.IsNullOrEmpty(settingsConfiguration.TDGamePath))
             {
-                settingsConfiguration.TDGamePath = $"apps\\tdgame";
+                settingsConfiguration.TDGamePath = Path.Combine("apps", "tdgame");
                 SaveSettingsConfiguration(settingsConfiguration);
             }
             var tdGameLocalPath = settingsConfiguration.TDGamePath;
@@ -88,9 +88,9 @@ namespace Launcher
 
         static void UpdateWithManifest(string localManifestBaseDir, string webManifestBaseUrl)
         {
-            if (!localManifestBaseDir.EndsWith("\\"))
+            if (!localManifestBaseDir.EndsWith(Path.DirectorySeparatorChar))
             {
-                localManifestBaseDir += "\\";
+                localManifestBaseDir += Path.DirectorySeparatorChar;
             }
             if (!webManifestBaseUrl.EndsWith("/"))
             {
@@ -132,28 +132,28 @@ namespace Launcher
                     var downloader = new WebClient();
                     foreach (var file in diff.Added)
                     {
-                        var fileFullPath = localTempPatchDir + "\\" + file.RelativePath;
+                        var fileFullPath = localTempPatchDir + Path.DirectorySeparatorChar + file.RelativePath;
                         if (!IsInsideDirectory(localTempPatchDir, fileFullPath))
                         {
                             throw new InvalidDataException($"manifest entry outside of target folder: {file.RelativePath}");
                         }
-                        var tempFilePathSplit = fileFullPath.Split('\\');
+                        var tempFilePathSplit = fileFullPath.Split(Path.DirectorySeparatorChar);
                         Directory.CreateDirectory(fileFullPath.Replace(tempFilePathSplit[tempFilePathSplit.Length - 1], ""));
-                        downloader.DownloadFile(webManifestBaseUrl + file.RelativePath, localTempPatchDir + "\\" + file.RelativePath);
+                        downloader.DownloadFile(webManifestBaseUrl + file.RelativePath, localTempPatchDir + Path.DirectorySeparatorChar + file.RelativePath);
                         downloadedBytes += file.Size;
                         downloadedFiles++;
                         Console.WriteLine($"{Math.Round((decimal)downloadedBytes / (diff.AddedSize + diff.UpdatedSize) * 100, 2)}% ({downloadedFiles}/{fileCount}) [{downloadedBytes / 1024} / {(diff.AddedSize + diff.UpdatedSize) / 1024}KiB] Name: {file.RelativePath}");
                     }
                     foreach (var file in diff.Updated)
                     {
-                        var fileFullPath = localTempPatchDir + "\\" + file.RelativePath;
+                        var fileFullPath = localTempPatchDir + Path.DirectorySeparatorChar + file.RelativePath;
                         if (!IsInsideDirectory(localTempPatchDir, fileFullPath))
                         {
                             throw new InvalidDataException($"manifest entry outside of target folder: {file.RelativePath}");
                         }
-                        var tempFilePathSplit = fileFullPath.Split('\\');
+                        var tempFilePathSplit = fileFullPath.Split(Path.DirectorySeparatorChar);
                         Directory.CreateDirectory(fileFullPath.Replace(tempFilePathSplit[tempFilePathSplit.Length - 1], ""));
-                        downloader.DownloadFile(webManifestBaseUrl + file.RelativePath, localTempPatchDir + "\\" + file.RelativePath);
+                        downloader.DownloadFile(webManifestBaseUrl + file.RelativePath, localTempPatchDir + Path.DirectorySeparatorChar + file.RelativePath);
                         downloadedBytes += file.Size;
                         downloadedFiles++;
                         Console.WriteLine($"{Math.Round((decimal)downloadedBytes / (diff.AddedSize + diff.UpdatedSize) * 100, 2)}% ({downloadedFiles}/{fileCount}) [{downloadedBytes / 1024} / {(diff.AddedSize + diff.UpdatedSize) / 1024}KiB] Name: {file.RelativePath}");
