@@ -248,7 +248,12 @@ namespace Launcher
         static void StartGame(string executableName, string gamePath)
         {
             Process process = new();
-            process.StartInfo = new ProcessStartInfo(Path.Combine(gamePath, executableName));
+            var executablePath = Path.Combine(gamePath, executableName);
+            if (!OperatingSystem.IsWindows())
+            {
+                File.SetUnixFileMode(executablePath, File.GetUnixFileMode(executablePath) | UnixFileMode.UserExecute);
+            }
+            process.StartInfo = new ProcessStartInfo(executablePath);
             process.StartInfo.WorkingDirectory = gamePath;
             process.Start();
             Environment.Exit(0);
