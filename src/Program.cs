@@ -139,7 +139,7 @@ namespace Launcher
                         }
                         var tempFilePathSplit = fileFullPath.Split(Path.DirectorySeparatorChar);
                         Directory.CreateDirectory(fileFullPath.Replace(tempFilePathSplit[tempFilePathSplit.Length - 1], ""));
-                        downloader.DownloadFile(webManifestBaseUrl + file.RelativePath, localTempPatchDir + Path.DirectorySeparatorChar + file.RelativePath);
+                        downloader.DownloadFile(webManifestBaseUrl + file.RelativePath, fileFullPath);
                         downloadedBytes += file.Size;
                         downloadedFiles++;
                         Console.WriteLine($"{Math.Round((decimal)downloadedBytes / (diff.AddedSize + diff.UpdatedSize) * 100, 2)}% ({downloadedFiles}/{fileCount}) [{downloadedBytes / 1024} / {(diff.AddedSize + diff.UpdatedSize) / 1024}KiB] Name: {file.RelativePath}");
@@ -153,7 +153,7 @@ namespace Launcher
                         }
                         var tempFilePathSplit = fileFullPath.Split(Path.DirectorySeparatorChar);
                         Directory.CreateDirectory(fileFullPath.Replace(tempFilePathSplit[tempFilePathSplit.Length - 1], ""));
-                        downloader.DownloadFile(webManifestBaseUrl + file.RelativePath, localTempPatchDir + Path.DirectorySeparatorChar + file.RelativePath);
+                        downloader.DownloadFile(webManifestBaseUrl + file.RelativePath, fileFullPath);
                         downloadedBytes += file.Size;
                         downloadedFiles++;
                         Console.WriteLine($"{Math.Round((decimal)downloadedBytes / (diff.AddedSize + diff.UpdatedSize) * 100, 2)}% ({downloadedFiles}/{fileCount}) [{downloadedBytes / 1024} / {(diff.AddedSize + diff.UpdatedSize) / 1024}KiB] Name: {file.RelativePath}");
