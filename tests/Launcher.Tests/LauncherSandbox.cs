@@ -38,19 +38,25 @@ namespace Launcher.Tests
 
         public void StartServer()
         {
-            server = Start($"{Path.Combine(Output("stubs/PatchServer"), "PatchServer")} '{Patch("")}' {port}", Dir, Path.Combine(Dir, "server.log"));
+            var log = Path.Combine(Dir, "server.log");
             using var http = new HttpClient();
             WaitUntil(() =>
             {
+                // Started again where it exited before it served.
+                if (server == null || server.HasExited)
+                {
+                    server = Start($"{Path.Combine(Output("stubs/PatchServer"), "PatchServer")} '{Patch("")}' {port}", Dir, log);
+                }
                 try { return http.GetAsync($"http://127.0.0.1:{port}/launcher/manifest.xml").Result.IsSuccessStatusCode; }
                 catch (AggregateException) { return false; }
-            });
+            }, () => File.ReadAllText(log));
         }
 
         public void StopServer()
         {
             server?.Kill();
             server?.WaitForExit();
+            server = null;
         }
 
         // Runs the launcher from its folder, as a user does, and returns what it printed.
@@ -78,6 +84,7 @@ namespace Launcher.Tests
             foreach (var game in Games())
             {
                 game.Kill();
+                game.WaitForExit();
             }
             Directory.Delete(Dir, true);
         }
@@ -106,12 +113,12 @@ namespace Launcher.Tests
         static Process Start(string command, string dir, string log) =>
             Process.Start(new ProcessStartInfo("/bin/sh", ["-c", $"exec {command} > '{log}' 2>&1"]) { WorkingDirectory = dir })!;
 
-        static void WaitUntil(Func<bool> condition)
+        static void WaitUntil(Func<bool> condition, Func<string>? what = null)
         {
             var watch = Stopwatch.StartNew();
             while (!condition())
             {
-                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(30), "timed out");
+                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(30), "timed out " + what?.Invoke());
                 Thread.Sleep(100);
             }
         }
