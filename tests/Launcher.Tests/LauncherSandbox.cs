@@ -118,7 +118,10 @@ namespace Launcher.Tests
             var watch = Stopwatch.StartNew();
             while (!condition())
             {
-                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(30), "timed out " + what?.Invoke());
+                if (watch.Elapsed > TimeSpan.FromSeconds(30))
+                {
+                    Assert.Fail("timed out " + what?.Invoke());
+                }
                 Thread.Sleep(100);
             }
         }
