@@ -74,8 +74,9 @@ namespace Launcher.Tests
 
         public Process WaitForGame()
         {
-            WaitUntil(() => Games().Length == 1);
-            return Games()[0];
+            Process[] games = [];
+            WaitUntil(() => (games = Games()).Length == 1);
+            return games[0];
         }
 
         public void Dispose()
