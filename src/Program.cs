@@ -118,7 +118,7 @@ namespace Launcher
                     Console.WriteLine("cleaning up...");
                     Directory.Delete(localTempPatchDir, true);
                 }
-                if (diff.Added.Count > 0 || diff.Updated.Count > 0)
+                if (diff.Added.Count > 0 || diff.Updated.Count > 0 || diff.Deleted.Count > 0)
                 {
                     Console.WriteLine("create temp folder...");
                     Directory.CreateDirectory(localTempPatchDir);
@@ -127,7 +127,7 @@ namespace Launcher
                     Console.WriteLine($"number of files: {fileCount}");
                     long downloadedBytes = 0;
                     int downloadedFiles = 0;
-                    Console.WriteLine($"{Math.Round((decimal)downloadedBytes / (diff.AddedSize + diff.UpdatedSize) * 100, 2)}% ({downloadedFiles}/{fileCount}) [{downloadedBytes / 1024} / {(diff.AddedSize + diff.UpdatedSize) / 1024}KiB]");
+                    Console.WriteLine($"{Math.Round((decimal)downloadedBytes / Math.Max(diff.AddedSize + diff.UpdatedSize, 1) * 100, 2)}% ({downloadedFiles}/{fileCount}) [{downloadedBytes / 1024} / {(diff.AddedSize + diff.UpdatedSize) / 1024}KiB]");
 
                     var downloader = new WebClient();
                     foreach (var file in diff.Added)
@@ -142,7 +142,7 @@ namespace Launcher
                         downloader.DownloadFile(webManifestBaseUrl + file.RelativePath, fileFullPath);
                         downloadedBytes += file.Size;
                         downloadedFiles++;
-                        Console.WriteLine($"{Math.Round((decimal)downloadedBytes / (diff.AddedSize + diff.UpdatedSize) * 100, 2)}% ({downloadedFiles}/{fileCount}) [{downloadedBytes / 1024} / {(diff.AddedSize + diff.UpdatedSize) / 1024}KiB] Name: {file.RelativePath}");
+                        Console.WriteLine($"{Math.Round((decimal)downloadedBytes / Math.Max(diff.AddedSize + diff.UpdatedSize, 1) * 100, 2)}% ({downloadedFiles}/{fileCount}) [{downloadedBytes / 1024} / {(diff.AddedSize + diff.UpdatedSize) / 1024}KiB] Name: {file.RelativePath}");
                     }
                     foreach (var file in diff.Updated)
                     {
@@ -156,7 +156,7 @@ namespace Launcher
                         downloader.DownloadFile(webManifestBaseUrl + file.RelativePath, fileFullPath);
                         downloadedBytes += file.Size;
                         downloadedFiles++;
-                        Console.WriteLine($"{Math.Round((decimal)downloadedBytes / (diff.AddedSize + diff.UpdatedSize) * 100, 2)}% ({downloadedFiles}/{fileCount}) [{downloadedBytes / 1024} / {(diff.AddedSize + diff.UpdatedSize) / 1024}KiB] Name: {file.RelativePath}");
+                        Console.WriteLine($"{Math.Round((decimal)downloadedBytes / Math.Max(diff.AddedSize + diff.UpdatedSize, 1) * 100, 2)}% ({downloadedFiles}/{fileCount}) [{downloadedBytes / 1024} / {(diff.AddedSize + diff.UpdatedSize) / 1024}KiB] Name: {file.RelativePath}");
                     }
                     Console.WriteLine("copying files...");
                     DirectoyCopy(localTempPatchDir, localManifestBaseDir, ref launcherNeedsRestart);

@@ -25,12 +25,18 @@ namespace Launcher.Tests
 
             sandbox.StopServer();
             File.WriteAllText(sandbox.Patch("tdgame/data/level1.txt"), "level 1, rebalanced");
-            File.Delete(sandbox.Patch("tdgame/data/level2.txt"));
             sandbox.StartServer();
             var second = sandbox.Run();
 
             Assert.Contains("Launcher Version: 1.0.1", second);
             Assert.Equal("level 1, rebalanced", File.ReadAllText(sandbox.Launcher("apps/tdgame/data/level1.txt")));
+
+            // A patch that only deletes a file.
+            sandbox.StopServer();
+            File.Delete(sandbox.Patch("tdgame/data/level2.txt"));
+            sandbox.StartServer();
+            sandbox.Run();
+
             Assert.False(File.Exists(sandbox.Launcher("apps/tdgame/data/level2.txt")));
 
             Assert.Equal(2, Regex.Count(sandbox.Run(), "no update found"));
