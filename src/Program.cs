@@ -138,7 +138,7 @@ namespace Launcher
                             throw new InvalidDataException($"manifest entry outside of target folder: {file.RelativePath}");
                         }
                         var tempFilePathSplit = fileFullPath.Split(Path.DirectorySeparatorChar);
-                        Directory.CreateDirectory(fileFullPath.Replace(tempFilePathSplit[tempFilePathSplit.Length - 1], ""));
+                        Directory.CreateDirectory(fileFullPath.Remove(fileFullPath.Length - tempFilePathSplit[tempFilePathSplit.Length - 1].Length));
                         downloader.DownloadFile(webManifestBaseUrl + file.RelativePath, fileFullPath);
                         downloadedBytes += file.Size;
                         downloadedFiles++;
@@ -152,7 +152,7 @@ namespace Launcher
                             throw new InvalidDataException($"manifest entry outside of target folder: {file.RelativePath}");
                         }
                         var tempFilePathSplit = fileFullPath.Split(Path.DirectorySeparatorChar);
-                        Directory.CreateDirectory(fileFullPath.Replace(tempFilePathSplit[tempFilePathSplit.Length - 1], ""));
+                        Directory.CreateDirectory(fileFullPath.Remove(fileFullPath.Length - tempFilePathSplit[tempFilePathSplit.Length - 1].Length));
                         downloader.DownloadFile(webManifestBaseUrl + file.RelativePath, fileFullPath);
                         downloadedBytes += file.Size;
                         downloadedFiles++;

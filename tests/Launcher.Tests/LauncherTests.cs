@@ -11,6 +11,9 @@ namespace Launcher.Tests
         {
             using var sandbox = new LauncherSandbox();
             File.WriteAllText(sandbox.Patch("tdgame/data/level2.txt"), "level 2");
+            // A file whose name is also part of its folder's name.
+            Directory.CreateDirectory(sandbox.Patch("tdgame/tools"));
+            File.WriteAllText(sandbox.Patch("tdgame/tools/tool"), "tool 1");
             sandbox.StartServer();
 
             var first = sandbox.Run();
@@ -21,15 +24,18 @@ namespace Launcher.Tests
             Assert.Equal("TDGamePath: apps/tdgame", File.ReadAllText(sandbox.Launcher("Settings.yaml")).Trim());
             Assert.Equal(File.ReadAllBytes(sandbox.Patch("tdgame/TDGame.dll")), File.ReadAllBytes(sandbox.Launcher("apps/tdgame/TDGame.dll")));
             Assert.Equal("level 2", File.ReadAllText(sandbox.Launcher("apps/tdgame/data/level2.txt")));
+            Assert.Equal("tool 1", File.ReadAllText(sandbox.Launcher("apps/tdgame/tools/tool")));
             Assert.True(File.Exists(sandbox.Launcher("apps/tdgame/manifest.xml")));
 
             sandbox.StopServer();
             File.WriteAllText(sandbox.Patch("tdgame/data/level1.txt"), "level 1, rebalanced");
+            File.WriteAllText(sandbox.Patch("tdgame/tools/tool"), "tool 2");
             sandbox.StartServer();
             var second = sandbox.Run();
 
             Assert.Contains("Launcher Version: 1.0.1", second);
             Assert.Equal("level 1, rebalanced", File.ReadAllText(sandbox.Launcher("apps/tdgame/data/level1.txt")));
+            Assert.Equal("tool 2", File.ReadAllText(sandbox.Launcher("apps/tdgame/tools/tool")));
 
             // A patch that only deletes a file.
             sandbox.StopServer();
