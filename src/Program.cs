@@ -60,12 +60,17 @@ namespace Launcher
                 }
                 catch(IOException exception)
                 {
-                    if(exception.Message.Contains("because it is being used by another process"))
+                    //26 is ETXTBSY: the running executable on Linux
+                    if(exception.Message.Contains("because it is being used by another process") || exception.HResult == 26)
                     {
                         var oldFile = tempPath;
                         File.Move(oldFile, file.FullName + ".old", true);
                         file.CopyTo(tempPath, true);
                         launcherNeedsRestart = true;
+                    }
+                    else
+                    {
+                        throw;
                     }
                 }
             }
@@ -184,7 +189,12 @@ namespace Launcher
             {
                 var baseConfiguration = LoadBaseConfiguration();
                 Console.WriteLine("restarting...");
-                Process.Start(localManifestBaseDir + $"//{baseConfiguration.Launcher.ExecutableName}");
+                var executablePath = localManifestBaseDir + $"//{baseConfiguration.Launcher.ExecutableName}";
+                if (!OperatingSystem.IsWindows())
+                {
+                    File.SetUnixFileMode(executablePath, File.GetUnixFileMode(executablePath) | UnixFileMode.UserExecute);
+                }
+                Process.Start(executablePath);
                 Environment.Exit(0);
                 Console.ReadKey();
             }

@@ -54,6 +54,8 @@ namespace Launcher.Tests
             using var sandbox = new LauncherSandbox();
             File.WriteAllText(sandbox.Patch("launcher/notes.txt"), "new notes");
             File.WriteAllText(sandbox.Launcher("notes.txt"), "old notes");
+            // A new build of the running launcher's own executable.
+            File.WriteAllBytes(sandbox.Patch("launcher/Launcher"), [.. File.ReadAllBytes(sandbox.Launcher("Launcher")), 0]);
             sandbox.StartServer();
 
             string output;
@@ -64,6 +66,7 @@ namespace Launcher.Tests
 
             Assert.Contains("restarting...", output);
             Assert.Equal("new notes", File.ReadAllText(sandbox.Launcher("notes.txt")));
+            Assert.Equal(File.ReadAllBytes(sandbox.Patch("launcher/Launcher")), File.ReadAllBytes(sandbox.Launcher("Launcher")));
             sandbox.WaitForGame();
             Assert.False(Directory.Exists(sandbox.Launcher("temp_patch")));
         }
