@@ -248,7 +248,7 @@ namespace Launcher
             var processes = Process.GetProcessesByName(executableName);
             foreach (var process in processes)
             {
-                if (process.MainModule.FileName.Contains(gamePath))
+                if (process.MainModule?.FileName.Contains(gamePath) == true)
                 {
                     process.Kill(true);
                 }

@@ -62,8 +62,6 @@ namespace Launcher.Tests
         // Runs the launcher from its folder, as a user does, and returns what it printed.
         public string Run()
         {
-            // This machine's init reaps a closed game late, and CloseGameIfRunning reads every game's MainModule.
-            WaitUntil(() => Process.GetProcessesByName("TDGame").All(game => IsGameUnder(game, "/")));
             var log = Path.Combine(Dir, $"run{++runs}.log");
             using var launcher = Start("./Launcher", Launcher(""), log);
             Assert.True(launcher.WaitForExit(60000));

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -108,6 +109,9 @@ namespace Launcher.Tests
             using var sandbox = new LauncherSandbox();
             File.WriteAllText(sandbox.Launcher("Settings.yaml"), "TDGamePath: games/td\n");
             sandbox.StartServer();
+            // A closed game that its parent has not reaped yet.
+            using var parent = Process.Start("/bin/sh", ["-c", $"'{sandbox.Patch("tdgame/TDGame")}' & exec sleep 60"]);
+            sandbox.WaitForGame().Kill();
 
             sandbox.Run();
             var first = sandbox.WaitForGame();
@@ -116,6 +120,7 @@ namespace Launcher.Tests
             sandbox.Run();
             var second = sandbox.WaitForGame();
             Assert.NotEqual(first.Id, second.Id);
+            parent.Kill();
         }
     }
 }
