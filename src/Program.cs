@@ -46,7 +46,7 @@ namespace Launcher
             Console.ReadKey();
         }
 
-        private static void DirectoyCopy(string sourceDirName, string destinationDirName, ref bool launcherNeedsRestart)
+        private static void DirectoryCopy(string sourceDirName, string destinationDirName, ref bool launcherNeedsRestart)
         {
             DirectoryInfo dir = new DirectoryInfo(sourceDirName);
             DirectoryInfo[] dirs = dir.GetDirectories();
@@ -77,7 +77,7 @@ namespace Launcher
             foreach (DirectoryInfo subdir in dirs)
             {
                 string tempPath = Path.Combine(destinationDirName, subdir.Name);
-                DirectoyCopy(subdir.FullName, tempPath, ref launcherNeedsRestart);
+                DirectoryCopy(subdir.FullName, tempPath, ref launcherNeedsRestart);
             }
         }
 
@@ -164,7 +164,7 @@ namespace Launcher
                         Console.WriteLine($"{Math.Round((decimal)downloadedBytes / Math.Max(diff.AddedSize + diff.UpdatedSize, 1) * 100, 2)}% ({downloadedFiles}/{fileCount}) [{downloadedBytes / 1024} / {(diff.AddedSize + diff.UpdatedSize) / 1024}KiB] Name: {file.RelativePath}");
                     }
                     Console.WriteLine("copying files...");
-                    DirectoyCopy(localTempPatchDir, localManifestBaseDir, ref launcherNeedsRestart);
+                    DirectoryCopy(localTempPatchDir, localManifestBaseDir, ref launcherNeedsRestart);
                     Console.WriteLine("deleting files...");
                     foreach (var file in diff.Deleted)
                     {
