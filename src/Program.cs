@@ -63,8 +63,7 @@ namespace Launcher
                     //26 is ETXTBSY: the running executable on Linux
                     if(exception.Message.Contains("because it is being used by another process") || exception.HResult == 26)
                     {
-                        var oldFile = tempPath;
-                        File.Move(oldFile, file.FullName + ".old", true);
+                        File.Move(tempPath, file.FullName + ".old", true);
                         file.CopyTo(tempPath, true);
                         launcherNeedsRestart = true;
                     }
@@ -87,8 +86,7 @@ namespace Launcher
             var deserializer = new DeserializerBuilder()
                 .WithNamingConvention(PascalCaseNamingConvention.Instance)
                 .Build();
-            var result = deserializer.Deserialize<BaseConfiguration>(yaml);
-            return result;
+            return deserializer.Deserialize<BaseConfiguration>(yaml);
         }
 
         static void UpdateWithManifest(string localManifestBaseDir, string webManifestBaseUrl)
