@@ -188,13 +188,18 @@ namespace Launcher
                 var baseConfiguration = LoadBaseConfiguration();
                 Console.WriteLine("restarting...");
                 var executablePath = localManifestBaseDir + $"//{baseConfiguration.Launcher.ExecutableName}";
-                if (!OperatingSystem.IsWindows())
-                {
-                    File.SetUnixFileMode(executablePath, File.GetUnixFileMode(executablePath) | UnixFileMode.UserExecute);
-                }
+                MakeExecutable(executablePath);
                 Process.Start(executablePath);
                 Environment.Exit(0);
                 Console.ReadKey();
+            }
+        }
+
+        private static void MakeExecutable(string executablePath)
+        {
+            if (!OperatingSystem.IsWindows())
+            {
+                File.SetUnixFileMode(executablePath, File.GetUnixFileMode(executablePath) | UnixFileMode.UserExecute);
             }
         }
 
@@ -257,10 +262,7 @@ namespace Launcher
         {
             Process process = new();
             var executablePath = Path.Combine(gamePath, executableName);
-            if (!OperatingSystem.IsWindows())
-            {
-                File.SetUnixFileMode(executablePath, File.GetUnixFileMode(executablePath) | UnixFileMode.UserExecute);
-            }
+            MakeExecutable(executablePath);
             process.StartInfo = new ProcessStartInfo(executablePath);
             process.StartInfo.WorkingDirectory = gamePath;
             process.Start();
