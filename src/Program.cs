@@ -140,8 +140,7 @@ namespace Launcher
                         {
                             throw new InvalidDataException($"manifest entry outside of target folder: {file.RelativePath}");
                         }
-                        var tempFilePathSplit = fileFullPath.Split(Path.DirectorySeparatorChar);
-                        Directory.CreateDirectory(fileFullPath.Remove(fileFullPath.Length - tempFilePathSplit[tempFilePathSplit.Length - 1].Length));
+                        Directory.CreateDirectory(Path.GetDirectoryName(fileFullPath)!);
                         downloader.DownloadFile(webManifestBaseUrl + file.RelativePath, fileFullPath);
                         downloadedBytes += file.Size;
                         downloadedFiles++;
@@ -154,8 +153,7 @@ namespace Launcher
                         {
                             throw new InvalidDataException($"manifest entry outside of target folder: {file.RelativePath}");
                         }
-                        var tempFilePathSplit = fileFullPath.Split(Path.DirectorySeparatorChar);
-                        Directory.CreateDirectory(fileFullPath.Remove(fileFullPath.Length - tempFilePathSplit[tempFilePathSplit.Length - 1].Length));
+                        Directory.CreateDirectory(Path.GetDirectoryName(fileFullPath)!);
                         downloader.DownloadFile(webManifestBaseUrl + file.RelativePath, fileFullPath);
                         downloadedBytes += file.Size;
                         downloadedFiles++;
